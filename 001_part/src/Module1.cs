@@ -219,4 +219,136 @@ internal partial class Module1
   {
     soapEnvelopeXml.Save(webRequest.GetRequestStream());
   }
+
+  /// <summary>
+  /// The log file that errorlog appends to; each e-invoice entry points it at its own logfilepath.
+  /// </summary>
+  internal static string logfilepath = "error.log";
+
+  internal static void errorlog(string message)
+  {
+    try
+    {
+      File.AppendAllText(Module1.logfilepath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + "\r\n");
+    }
+    catch (Exception ex)
+    {
+    }
+  }
+
+  internal static int CompanyStatusRequestOmniva(
+    string _weburl,
+    string _authstring,
+    string _logfilepath,
+    string companycode)
+  {
+    XmlDocument response = (XmlDocument) null;
+    int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "CompanyStatusRequestOmniva", "CompanyStatusRequest", new System.Xml.Linq.XElement("regNumber", companycode).ToString(), ref response);
+    if (num != 0)
+      return num;
+    return response.GetElementsByTagName("CompanyActive")[0]?.InnerText == "YES" ? 1 : 0;
+  }
+
+  internal static int GetInvoiceOmniva(
+    string _weburl,
+    string _authstring,
+    string _incoming_dir,
+    string _logfilepath,
+    int invoicestate)
+  {
+    XmlDocument response = (XmlDocument) null;
+    int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "GetInvoiceOmniva", "BuyInvoiceExportRequest", new System.Xml.Linq.XElement("state", invoicestate).ToString(), ref response);
+    if (num != 0)
+      return num;
+    return Module1.saveinvoices(response, _incoming_dir, "GetInvoiceOmniva");
+  }
+
+  internal static int SendInvoiceOmniva(
+    string _weburl,
+    string _authstring,
+    string _logfilepath,
+    string _invoice)
+  {
+    XmlDocument response = (XmlDocument) null;
+    int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "SendInvoiceOmniva", "EInvoiceRequest", _invoice, ref response);
+    return num != 0 ? num : 1;
+  }
+
+  internal static int GetBauwise(
+    string _weburl,
+    string _authstring,
+    string _incoming_dir,
+    string _logfilepath,
+    string _since)
+  {
+    XmlDocument response = (XmlDocument) null;
+    int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "GetBauwise", "InvoiceExportRequest", new System.Xml.Linq.XElement("since", _since).ToString(), ref response);
+    if (num != 0)
+      return num;
+    return Module1.saveinvoices(response, _incoming_dir, "GetBauwise");
+  }
+
+  /// <summary>
+  /// Posts request (authPhrase, then the child given as XML text) in a SOAP envelope. Returns -1
+  /// when no answer came, else what parseerror returns; the answer is left in response.
+  /// </summary>
+  internal static unsafe int soaprequest(
+    string _weburl,
+    string _authstring,
+    string _logfilepath,
+    string funcname,
+    string request,
+    string child,
+    ref XmlDocument response)
+  {
+    Module1.logfilepath = _logfilepath;
+    int statuscode = 0;
+    string end;
+    try
+    {
+      XmlDocument soapEnvelopeXml = new XmlDocument();
+      soapEnvelopeXml.LoadXml("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"><soapenv:Body><" + request + "><authPhrase/></" + request + "></soapenv:Body></soapenv:Envelope>");
+      XmlNode requestNode = soapEnvelopeXml.GetElementsByTagName(request)[0];
+      requestNode.FirstChild.InnerText = _authstring;
+      XmlDocument childXml = new XmlDocument();
+      childXml.LoadXml(child);
+      requestNode.AppendChild(soapEnvelopeXml.ImportNode(childXml.DocumentElement, true));
+      end = Module1.CallWebService(soapEnvelopeXml, _weburl, &statuscode);
+      if (end == "")
+        return -1;
+      response = new XmlDocument();
+      response.LoadXml(end);
+    }
+    catch (Exception ex)
+    {
+      Module1.errorlog(funcname + ": " + ex.Message);
+      return -1;
+    }
+    return Module1.parseerror(response, funcname);
+  }
+
+  /// <summary>
+  /// Saves each E_Invoice of the answer as incoming_dir/invoiceId.xml; returns how many were saved,
+  /// or -1 after logging when one can't be saved.
+  /// </summary>
+  internal static int saveinvoices(XmlDocument response, string _incoming_dir, string funcname)
+  {
+    int num = 0;
+    try
+    {
+      foreach (XmlElement invoice in response.GetElementsByTagName("E_Invoice"))
+      {
+        XmlDocument invoiceXml = new XmlDocument();
+        invoiceXml.AppendChild(invoiceXml.ImportNode(invoice, true));
+        invoiceXml.Save(Path.Combine(_incoming_dir, ((XmlElement) invoice.GetElementsByTagName("Invoice")[0]).GetAttribute("invoiceId") + ".xml"));
+        ++num;
+      }
+    }
+    catch (Exception ex)
+    {
+      Module1.errorlog(funcname + ": " + ex.Message);
+      return -1;
+    }
+    return num;
+  }
 }

@@ -75,7 +75,7 @@ internal partial class Module1 {
       }
       catch (System.Exception ex)
       {
-        Module1.logerror("sql insert exception: " + ex.Message + "\r\nRequestID: " + RequestID + "\r\niban: " + iban + "\r\nliik: " + (object) liik);
+        Module1.errorlog("sql insert exception: " + ex.Message + "\r\nRequestID: " + RequestID + "\r\niban: " + iban + "\r\nliik: " + (object) liik);
         return 0;
       }
     }
@@ -113,7 +113,7 @@ internal partial class Module1 {
       }
       catch (System.Exception ex)
       {
-        Module1.logerror("sql update exception: " + ex.Message + "\r\nRequestID: " + RequestID + "\r\nTekstisisu: " + Tekstisisu);
+        Module1.errorlog("sql update exception: " + ex.Message + "\r\nRequestID: " + RequestID + "\r\nTekstisisu: " + Tekstisisu);
         return 0;
       }
     }
@@ -147,7 +147,7 @@ internal partial class Module1 {
       string url1 = "";
       if (!ratelLoadParameter.TryGetValue("Message-Request-Id", out url1))
       {
-        Module1.logerror("readResponse2sql: Message-Request-Id not found returning -3\r\nhost: " + host + "\r\ntruststore : " + truststore + "\r\n");
+        Module1.errorlog("readResponse2sql: Message-Request-Id not found returning -3\r\nhost: " + host + "\r\ntruststore : " + truststore + "\r\n");
         return -3;
       }
       // The reply is saved before the DELETE below. If saving fails, -5 is returned and the
@@ -193,7 +193,7 @@ internal partial class Module1 {
       if (!Parameters.TryGetValue("Message-Request-Id", out U))
       {
         System.Console.WriteLine("Message-Request-Id not found");
-        Module1.logerror("payment: Message-Request-Id not found returning -4\r\nhost: " + host + "\r\ntruststore : " + truststore + "\r\niban: " + iban + "\r\nxmlarve: " + xmlarve);
+        Module1.errorlog("payment: Message-Request-Id not found returning -4\r\nhost: " + host + "\r\ntruststore : " + truststore + "\r\niban: " + iban + "\r\nxmlarve: " + xmlarve);
         return -4;
       }
       // Liik 2 marks a payment request.
@@ -224,7 +224,7 @@ internal partial class Module1 {
       string U = "";
       if (!Parameters.TryGetValue("Message-Request-Id", out U))
       {
-        Module1.logerror("accountStatement: Message-Request-Id not found retrurn -4\r\nhost: " + host + "\r\ntruststore: " + truststore + "\r\nfrom: " + from + "\r\nto: " + to);
+        Module1.errorlog("accountStatement: Message-Request-Id not found retrurn -4\r\nhost: " + host + "\r\ntruststore: " + truststore + "\r\nfrom: " + from + "\r\nto: " + to);
         return -4;
       }
       // Liik 1 marks a statement request. The row must exist before the reply is read, so
@@ -233,5 +233,51 @@ internal partial class Module1 {
         return -5;
       // Waits in the same call for this request's reply, storing any earlier replies on the way.
       return Module1.readResponse2sql(host, truststore, password, SQLconnectionString, U, 1);
+    }
+
+    /// <summary>
+    /// Sends one request to the bank with the client certificate from truststore. Returns 1 on a
+    /// 2xx answer, with its body in Response and its headers in Parameters; else logs and returns -1.
+    /// </summary>
+    internal static int HTTPQuery(
+      string URI,
+      string method,
+      string Requst_POST_String,
+      string truststore,
+      string password,
+      ref string Response,
+      ref System.Collections.Generic.Dictionary<string, string> Parameters)
+    {
+      try
+      {
+        System.Net.HttpWebRequest httpWebRequest = Module1.CreateWebRequest(URI);
+        httpWebRequest.Method = method;
+        httpWebRequest.ClientCertificates.Add(System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(truststore, password));
+        httpWebRequest.ServerCertificateValidationCallback = Module1.dq;
+        if (Requst_POST_String.Length > 0)
+        {
+          System.IO.Stream requestStream = httpWebRequest.GetRequestStream();
+          byte[] bytes = System.Text.Encoding.UTF8.GetBytes(Requst_POST_String);
+          requestStream.Write(bytes, 0, bytes.Length);
+          requestStream.Close();
+        }
+        System.Net.HttpWebResponse httpWebResponse = (System.Net.HttpWebResponse) httpWebRequest.GetResponse();
+        int statuscode = (int) httpWebResponse.StatusCode;
+        if (statuscode < 200 || statuscode > 299)
+        {
+          Module1.errorlog("HTTPQuery: " + method + " " + URI + ": HTTP " + statuscode);
+          return -1;
+        }
+        Response = new System.IO.StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+        foreach (string key in httpWebResponse.Headers.AllKeys)
+          Parameters[key] = httpWebResponse.Headers[key];
+        httpWebResponse.Close();
+        return 1;
+      }
+      catch (System.Exception ex)
+      {
+        Module1.errorlog("HTTPQuery: " + method + " " + URI + ": " + ex.Message);
+        return -1;
+      }
     }
 }
