@@ -45,13 +45,22 @@ public class ParseErrorTests
   public unsafe void NoAnswerGivesMinusOneAndLogsTheReason()
   {
     string log = Path.GetTempFileName();
-    Assert.Equal(-1, Module1.CompanyStatusRequestOmniva(C.S("http://127.0.0.1:9/"), C.S("x"), C.S(log), C.S("123")));
+    Assert.Equal(-1, Module1.CompanyStatusRequestOmniva(Erp.Str("http://127.0.0.1:9/"), Erp.Str("x"), Erp.Str(log), Erp.Str("123")));
     Assert.Contains("Web error", File.ReadAllText(log));
   }
 }
 
-// C strings as the ERP program passes them.
-public static unsafe class C
+// What the tests share: C strings as the ERP program passes them, and a free port on this machine.
+public static unsafe class Erp
 {
-  public static sbyte* S(string s) => (sbyte*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(s);
+  public static sbyte* Str(string s) => (sbyte*) System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(s);
+
+  public static int FreePort()
+  {
+    System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+    listener.Start();
+    int port = ((System.Net.IPEndPoint) listener.LocalEndpoint).Port;
+    listener.Stop();
+    return port;
+  }
 }
