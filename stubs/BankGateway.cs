@@ -8,33 +8,20 @@ using System.Xml.Linq;
 
 public class BankGateway
 {
-  readonly HttpListener listener = new HttpListener();
   readonly List<string[]> queue = new List<string[]>(); // Message-Response-Id, Message-Request-Id, body
 
-  public BankGateway(int port)
+  public BankGateway(int port) => LoopbackHttp.Serve(port, c =>
   {
-    listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-    listener.Start();
-    new Thread(Serve) { IsBackground = true }.Start();
-  }
-
-  void Serve()
-  {
-    while (true)
+    try
     {
-      HttpListenerContext c = listener.GetContext();
-      try
-      {
-        lock (queue)
-          Answer(c.Request, c.Response);
-      }
-      catch (Exception)
-      {
-        c.Response.StatusCode = 400;
-      }
-      c.Response.Close();
+      lock (queue)
+        Answer(c.Request, c.Response);
     }
-  }
+    catch (Exception)
+    {
+      c.Response.StatusCode = 400;
+    }
+  });
 
   void Answer(HttpListenerRequest request, HttpListenerResponse response)
   {

@@ -9,7 +9,6 @@ using System.Xml.Linq;
 public class EInvoiceService
 {
   static readonly XNamespace soapenv = "http://schemas.xmlsoap.org/soap/envelope/";
-  readonly HttpListener listener = new HttpListener();
   readonly string auth;
   readonly string[] companies;
   readonly Dictionary<string, XElement> invoices = new Dictionary<string, XElement>();
@@ -19,32 +18,25 @@ public class EInvoiceService
   {
     this.auth = auth;
     this.companies = companies;
-    listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-    listener.Start();
-    new Thread(Serve) { IsBackground = true }.Start();
+    LoopbackHttp.Serve(port, Serve);
   }
 
-  void Serve()
+  void Serve(HttpListenerContext c)
   {
-    while (true)
+    string answer;
+    try
     {
-      HttpListenerContext c = listener.GetContext();
-      string answer;
-      try
-      {
-        lock (invoices)
-          answer = Answer(XElement.Load(c.Request.InputStream).Element(soapenv + "Body").Elements().First());
-      }
-      catch (Exception e)
-      {
-        answer = Fault("soapenv:Client", e.Message);
-      }
-      if (answer.StartsWith("<soapenv:Fault"))
-        c.Response.StatusCode = 500;
-      c.Response.ContentType = "text/xml; charset=utf-8";
-      c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(new XElement(soapenv + "Envelope", new XAttribute(XNamespace.Xmlns + "soapenv", soapenv), new XElement(soapenv + "Body", XElement.Parse(answer))).ToString()));
-      c.Response.Close();
+      lock (invoices)
+        answer = Answer(XElement.Load(c.Request.InputStream).Element(soapenv + "Body").Elements().First());
     }
+    catch (Exception e)
+    {
+      answer = Fault("soapenv:Client", e.Message);
+    }
+    if (answer.StartsWith("<soapenv:Fault"))
+      c.Response.StatusCode = 500;
+    c.Response.ContentType = "text/xml; charset=utf-8";
+    c.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(new XElement(soapenv + "Envelope", new XAttribute(XNamespace.Xmlns + "soapenv", soapenv), new XElement(soapenv + "Body", XElement.Parse(answer))).ToString()));
   }
 
   string Answer(XElement request)

@@ -17,3 +17,24 @@ if (s.TryGetValue("sql", out port))
   Console.WriteLine("SQL Server: Server=127.0.0.1," + port + ";User Id=sa;Password=x;Encrypt=false (rows in " + s["db"] + ")");
 }
 Thread.Sleep(Timeout.Infinite);
+
+// What the two HTTP stand-ins share: a listener on 127.0.0.1 at port, answering each request on
+// a background thread with answer, then closing the response.
+static class LoopbackHttp
+{
+  public static void Serve(int port, Action<System.Net.HttpListenerContext> answer)
+  {
+    System.Net.HttpListener listener = new System.Net.HttpListener();
+    listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+    listener.Start();
+    new Thread(() =>
+    {
+      while (true)
+      {
+        System.Net.HttpListenerContext c = listener.GetContext();
+        answer(c);
+        c.Response.Close();
+      }
+    }) { IsBackground = true }.Start();
+  }
+}
