@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: speaks just enough TDS for System.Data.SqlClient to log in and run
 // parameterised commands (sp_executesql RPCs), handing each statement unchanged, with its
-// parameter values, to SQLite in the file db, and answering the number of rows changed.
+// parameter values, to SQLite in the file db, and answering the number of rows changed, or
+// SQLite's error as SQL Server's error.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -65,12 +66,20 @@ public class SqlServer
           else if (h[0] == 0x10) // LOGIN7: LOGINACK, collation, DONE
             Send(s, "AD0C000174000004015400 0F0007D0 E3080007050904D0003400 FD00000000 0000000000000000");
           else if (h[0] == 0x03)
-            Send(s, "FD10000000" + Convert.ToHexString(BitConverter.GetBytes((long) Run(sqlite, message.ToArray()))));
+            try
+            {
+              Send(s, "FD10000000" + Convert.ToHexString(BitConverter.GetBytes((long) Run(sqlite, message.ToArray()))));
+            }
+            catch (SqliteException e) // ERROR token (severity 16), DONE with its error bit; the connection stays
+            {
+              byte[] text = Encoding.Unicode.GetBytes(e.Message);
+              Send(s, "AA" + Convert.ToHexString(BitConverter.GetBytes((ushort) (14 + text.Length))) + Convert.ToHexString(BitConverter.GetBytes(e.SqliteErrorCode)) + "0110" + Convert.ToHexString(BitConverter.GetBytes((ushort) e.Message.Length)) + Convert.ToHexString(text) + "000000000000 FD02000000 0000000000000000");
+            }
         }
       }
       catch (Exception)
       {
-        // the client went away, or SQLite refused the statement: the connection ends
+        // the client went away: the connection ends
       }
   }
 

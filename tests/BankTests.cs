@@ -19,7 +19,14 @@ public unsafe class BankTests
 
   static int Statement(string truststore, string sql) => Module1.accountStatement(Erp.Str(bank), Erp.Str(truststore), Erp.Str("pw"), Erp.Str(sql), Erp.Str("2026-12-01"), Erp.Str("2026-12-10"), Erp.Str("EE382200221020145685"));
 
-  static int Drain() => Module1.readResponse2sql(Erp.Str(bank), Erp.Str(truststore), Erp.Str("pw"), Erp.Str(sql));
+  static int Drain(string connection = null) => Module1.readResponse2sql(Erp.Str(bank), Erp.Str(truststore), Erp.Str("pw"), Erp.Str(connection ?? sql));
+
+  static void Rename(string from, string to)
+  {
+    using SqliteConnection connection = new SqliteConnection("Data Source=" + db);
+    connection.Open();
+    new SqliteCommand("ALTER TABLE " + from + " RENAME TO " + to, connection).ExecuteNonQuery();
+  }
 
   static (long Liik, string Iban, string Tekstisisu) LastRow()
   {
@@ -63,6 +70,18 @@ public unsafe class BankTests
     Assert.Equal((3, null), (liik, iban));
     Assert.Contains("<OrgnlMsgId>M1</OrgnlMsgId>", text);
     Assert.Equal(-2, Drain());
+  }
+
+  [Fact]
+  public void FailedInsertAndUpdateReleaseTheirConnection()
+  {
+    Drain();
+    string one = sql + ";Max Pool Size=1;Connect Timeout=1";
+    Rename("InfoSisse", "T");
+    Assert.Equal(-5, Statement(truststore, one));
+    Assert.Equal(-5, Drain(one));
+    Rename("T", "InfoSisse");
+    Assert.Equal(1, Drain(one));
   }
 
   [Fact]

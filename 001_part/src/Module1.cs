@@ -184,6 +184,7 @@ internal partial class Module1
         if ((ex.Response as HttpWebResponse).StatusCode != HttpStatusCode.InternalServerError)
         {
           Module1.errorlog("Web error:: " + ex.Message.ToString());
+          ex.Response.Close();
           return "";
         }
         webResponse = ex.Response;
@@ -195,6 +196,10 @@ internal partial class Module1
     catch (WebException ex)
     {
       Module1.errorlog("Web error: " + ex.Message.ToString());
+    }
+    finally
+    {
+      webResponse?.Close();
     }
     return "";
   }

@@ -60,7 +60,7 @@ internal partial class Module1 {
     {
       try
       {
-        System.Data.SqlClient.SqlConnection sqlConnection = new System.Data.SqlClient.SqlConnection(connectionString);
+        using System.Data.SqlClient.SqlConnection sqlConnection = new System.Data.SqlClient.SqlConnection(connectionString);
         sqlConnection.Open();
         System.Data.SqlClient.SqlCommand sqlCommand = new System.Data.SqlClient.SqlCommand("INSERT INTO InfoSisse (Liik,Aeg,RequestID,iban) values (@liik,GETDATE(),@RequestID,@iban )", sqlConnection);
         sqlCommand.Parameters.Add("@liik", System.Data.SqlDbType.TinyInt);
@@ -87,7 +87,7 @@ internal partial class Module1 {
     {
       try
       {
-        System.Data.SqlClient.SqlConnection sqlConnection = new System.Data.SqlClient.SqlConnection(connectionString);
+        using System.Data.SqlClient.SqlConnection sqlConnection = new System.Data.SqlClient.SqlConnection(connectionString);
         sqlConnection.Open();
         System.Data.SqlClient.SqlCommand sqlCommand = new System.Data.SqlClient.SqlCommand("UPDATE InfoSisse set Aeg=getdate(), Tekstisisu=@Tekstisisu where RequestID=@RequestID ", sqlConnection);
         sqlCommand.Parameters.Add("@RequestID", System.Data.SqlDbType.VarChar);
@@ -277,6 +277,7 @@ internal partial class Module1 {
       catch (System.Exception ex)
       {
         Module1.errorlog("HTTPQuery: " + method + " " + URI + ": " + ex.Message);
+        (ex as System.Net.WebException)?.Response?.Close();
         return -1;
       }
     }
