@@ -261,7 +261,7 @@ internal partial class Module1 {
           requestStream.Write(bytes, 0, bytes.Length);
           requestStream.Close();
         }
-        System.Net.HttpWebResponse httpWebResponse = (System.Net.HttpWebResponse) httpWebRequest.GetResponse();
+        using System.Net.HttpWebResponse httpWebResponse = (System.Net.HttpWebResponse) httpWebRequest.GetResponse();
         int statuscode = (int) httpWebResponse.StatusCode;
         if (statuscode < 200 || statuscode > 299)
         {
@@ -271,7 +271,6 @@ internal partial class Module1 {
         Response = new System.IO.StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
         foreach (string key in httpWebResponse.Headers.AllKeys)
           Parameters[key] = httpWebResponse.Headers[key];
-        httpWebResponse.Close();
         return 1;
       }
       catch (System.Exception ex)
