@@ -38,7 +38,7 @@ internal partial class Module1 {
     /// The bool goes back to the native caller as a single byte.
     /// </summary>
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
-    internal static bool dq(
+    internal static bool ValidateServerCertificate(
       object sender,
       System.Security.Cryptography.X509Certificates.X509Certificate certificate,
       System.Security.Cryptography.X509Certificates.X509Chain chain,
@@ -127,45 +127,45 @@ internal partial class Module1 {
       int interatsioon)
     {
       int num;
-      System.Collections.Generic.Dictionary<string, string> ratelLoadParameter = (System.Collections.Generic.Dictionary<string, string>) null;
+      System.Collections.Generic.Dictionary<string, string> Parameters = (System.Collections.Generic.Dictionary<string, string>) null;
       string URI1 = host + "/messages/next";
-      string url = (string) null;
-      ratelLoadParameter = new System.Collections.Generic.Dictionary<string, string>();
+      string Response = (string) null;
+      Parameters = new System.Collections.Generic.Dictionary<string, string>();
       // Each call takes one message from the bank's queue. A non-1 result from the HTTP call is
       // passed straight back to the caller.
-      num = Module1.HTTPQuery(URI1, "GET", "", truststore, password, ref url, ref ratelLoadParameter);
+      num = Module1.HTTPQuery(URI1, "GET", "", truststore, password, ref Response, ref Parameters);
       if (num != 1)
         return num;
-      string U = "";
-      if (!ratelLoadParameter.TryGetValue("Message-Response-Id", out U))
+      string ResponseID = "";
+      if (!Parameters.TryGetValue("Message-Response-Id", out ResponseID))
       {
         // An empty queue ends the drain. On the first call it returns -2. On later calls it
         // returns how many messages were handled; for example, three messages saved and deleted
         // and then an empty fourth read gives interatsioon 4, so 3 is returned.
         return interatsioon > 1 ? interatsioon - 1 : -2;
       }
-      string url1 = "";
-      if (!ratelLoadParameter.TryGetValue("Message-Request-Id", out url1))
+      string RequestID = "";
+      if (!Parameters.TryGetValue("Message-Request-Id", out RequestID))
       {
         Module1.errorlog("readResponse2sql: Message-Request-Id not found returning -3\r\nhost: " + host + "\r\ntruststore : " + truststore + "\r\n");
         return -3;
       }
       // The reply is saved before the DELETE below. If saving fails, -5 is returned and the
       // message stays in the bank's queue to be read again later.
-      if (Module1.SqlUpdate(url1, SQLconnectionString, url) != 1)
+      if (Module1.SqlUpdate(RequestID, SQLconnectionString, Response) != 1)
         return -5;
-      string URI2 = host + "/messages/" + U;
-      ratelLoadParameter = new System.Collections.Generic.Dictionary<string, string>();
+      string URI2 = host + "/messages/" + ResponseID;
+      Parameters = new System.Collections.Generic.Dictionary<string, string>();
       string Requst_POST_String;
-      url = Requst_POST_String = "";
+      Response = Requst_POST_String = "";
       // The message is removed only after its reply has been stored under its request id.
-      num = Module1.HTTPQuery(URI2, "DELETE", Requst_POST_String, truststore, password, ref url, ref ratelLoadParameter);
+      num = Module1.HTTPQuery(URI2, "DELETE", Requst_POST_String, truststore, password, ref Response, ref Parameters);
       if (num != 1)
         return num;
       // Stops as soon as the reply to the wanted request has been stored. Other replies met before
       // it are still stored and removed. The parameterless entry passes an empty id, so it keeps
       // draining until the queue is empty, unless a message has an empty request id.
-      if (url1.Equals(requestIdToFind))
+      if (RequestID.Equals(requestIdToFind))
       {
         System.Console.WriteLine("Soovitud request sai vastuse");
         return 1;
@@ -189,17 +189,17 @@ internal partial class Module1 {
       // This status is not checked; a failed POST shows up as a missing Message-Request-Id, which
       // returns -4.
       Module1.HTTPQuery(URI, "POST", xmlarve, truststore, password, ref Response, ref Parameters);
-      string U = "";
-      if (!Parameters.TryGetValue("Message-Request-Id", out U))
+      string RequestID = "";
+      if (!Parameters.TryGetValue("Message-Request-Id", out RequestID))
       {
         System.Console.WriteLine("Message-Request-Id not found");
         Module1.errorlog("payment: Message-Request-Id not found returning -4\r\nhost: " + host + "\r\ntruststore : " + truststore + "\r\niban: " + iban + "\r\nxmlarve: " + xmlarve);
         return -4;
       }
       // Liik 2 marks a payment request.
-      if (Module1.SqlInsert(2, U, SQLconnectionString, iban) != 1)
+      if (Module1.SqlInsert(2, RequestID, SQLconnectionString, iban) != 1)
         return -5;
-      return Module1.readResponse2sql(host, truststore, password, SQLconnectionString, U, 1);
+      return Module1.readResponse2sql(host, truststore, password, SQLconnectionString, RequestID, 1);
     }
 
     internal static int accountStatement(
@@ -221,18 +221,18 @@ internal partial class Module1 {
       int num;
       if ((num = Module1.HTTPQuery(URI, "POST", Requst_POST_String, truststore, password, ref Response, ref Parameters)) != 1)
         return num;
-      string U = "";
-      if (!Parameters.TryGetValue("Message-Request-Id", out U))
+      string RequestID = "";
+      if (!Parameters.TryGetValue("Message-Request-Id", out RequestID))
       {
         Module1.errorlog("accountStatement: Message-Request-Id not found retrurn -4\r\nhost: " + host + "\r\ntruststore: " + truststore + "\r\nfrom: " + from + "\r\nto: " + to);
         return -4;
       }
       // Liik 1 marks a statement request. The row must exist before the reply is read, so
       // SqlUpdate can match it instead of inserting an unknown row.
-      if (Module1.SqlInsert(1, U, SQLconnectionString, iban) != 1)
+      if (Module1.SqlInsert(1, RequestID, SQLconnectionString, iban) != 1)
         return -5;
       // Waits in the same call for this request's reply, storing any earlier replies on the way.
-      return Module1.readResponse2sql(host, truststore, password, SQLconnectionString, U, 1);
+      return Module1.readResponse2sql(host, truststore, password, SQLconnectionString, RequestID, 1);
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ internal partial class Module1 {
         System.Net.HttpWebRequest httpWebRequest = Module1.CreateWebRequest(URI);
         httpWebRequest.Method = method;
         httpWebRequest.ClientCertificates.Add(System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12FromFile(truststore, password));
-        httpWebRequest.ServerCertificateValidationCallback = Module1.dq;
+        httpWebRequest.ServerCertificateValidationCallback = Module1.ValidateServerCertificate;
         if (Requst_POST_String.Length > 0)
         {
           System.IO.Stream requestStream = httpWebRequest.GetRequestStream();
