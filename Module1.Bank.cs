@@ -127,9 +127,9 @@ internal partial class Module1 {
       int interatsioon)
     {
       int num;
-      System.Collections.Generic.Dictionary<string, string> Parameters = (System.Collections.Generic.Dictionary<string, string>) null;
+      System.Collections.Generic.Dictionary<string, string> Parameters = null;
       string URI1 = host + "/messages/next";
-      string Response = (string) null;
+      string Response = null;
       Parameters = new System.Collections.Generic.Dictionary<string, string>();
       // Each call takes one message from the bank's queue. A non-1 result from the HTTP call is
       // passed straight back to the caller.
@@ -156,10 +156,9 @@ internal partial class Module1 {
         return -5;
       string URI2 = host + "/messages/" + ResponseID;
       Parameters = new System.Collections.Generic.Dictionary<string, string>();
-      string Requst_POST_String;
-      Response = Requst_POST_String = "";
+      Response = "";
       // The message is removed only after its reply has been stored under its request id.
-      num = Module1.HTTPQuery(URI2, "DELETE", Requst_POST_String, truststore, password, ref Response, ref Parameters);
+      num = Module1.HTTPQuery(URI2, "DELETE", "", truststore, password, ref Response, ref Parameters);
       if (num != 1)
         return num;
       // Stops as soon as the reply to the wanted request has been stored. Other replies met before
@@ -182,8 +181,8 @@ internal partial class Module1 {
       string xmlarve,
       string iban)
     {
-      System.Collections.Generic.Dictionary<string, string> Parameters = (System.Collections.Generic.Dictionary<string, string>) null;
-      string Response = (string) null;
+      System.Collections.Generic.Dictionary<string, string> Parameters = null;
+      string Response = null;
       string URI = host + "/payment";
       Parameters = new System.Collections.Generic.Dictionary<string, string>();
       // This status is not checked; a failed POST shows up as a missing Message-Request-Id, which
@@ -211,8 +210,8 @@ internal partial class Module1 {
       string to,
       string iban)
     {
-      System.Collections.Generic.Dictionary<string, string> Parameters = (System.Collections.Generic.Dictionary<string, string>) null;
-      string Response = (string) null;
+      System.Collections.Generic.Dictionary<string, string> Parameters = null;
+      string Response = null;
       string URI = host + "/account-statement";
       // iban, from and to are put into the XML exactly as given. The times of day are fixed with a
       // +02:00 offset.

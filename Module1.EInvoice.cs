@@ -149,8 +149,8 @@ internal partial class Module1
     string _url,
     int* statuscode)
   {
-    HttpWebRequest httpWebRequest = (HttpWebRequest) null;
-    WebResponse webResponse = (WebResponse) null;
+    HttpWebRequest httpWebRequest = null;
+    WebResponse webResponse = null;
     try
     {
       try
@@ -247,7 +247,7 @@ internal partial class Module1
     string _logfilepath,
     string companycode)
   {
-    XmlDocument response = (XmlDocument) null;
+    XmlDocument response = null;
     int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "CompanyStatusRequestOmniva", "CompanyStatusRequest", new System.Xml.Linq.XElement("regNumber", companycode).ToString(), ref response);
     if (num != 0)
       return num;
@@ -261,7 +261,7 @@ internal partial class Module1
     string _logfilepath,
     int invoicestate)
   {
-    XmlDocument response = (XmlDocument) null;
+    XmlDocument response = null;
     int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "GetInvoiceOmniva", "BuyInvoiceExportRequest", new System.Xml.Linq.XElement("state", invoicestate).ToString(), ref response);
     if (num != 0)
       return num;
@@ -274,7 +274,7 @@ internal partial class Module1
     string _logfilepath,
     string _invoice)
   {
-    XmlDocument response = (XmlDocument) null;
+    XmlDocument response = null;
     int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "SendInvoiceOmniva", "EInvoiceRequest", _invoice, ref response);
     return num != 0 ? num : 1;
   }
@@ -286,7 +286,7 @@ internal partial class Module1
     string _logfilepath,
     string _since)
   {
-    XmlDocument response = (XmlDocument) null;
+    XmlDocument response = null;
     int num = Module1.soaprequest(_weburl, _authstring, _logfilepath, "GetBauwise", "InvoiceExportRequest", new System.Xml.Linq.XElement("since", _since).ToString(), ref response);
     if (num != 0)
       return num;
