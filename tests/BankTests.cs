@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
-// Jobs 5-7 through Module1's entry points, against the bank gateway and SQL Server stand-ins.
+// The bank jobs through Module1's entry points, against the bank gateway and SQL Server stand-ins.
 public unsafe class BankTests
 {
   static readonly int bankPort = Erp.FreePort(), sqlPort = Erp.FreePort();

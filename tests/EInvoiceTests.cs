@@ -1,6 +1,6 @@
 using Xunit;
 
-// Jobs 1-4 through Module1's entry points, against the e-invoice service stand-in.
+// The e-invoice jobs through Module1's entry points, against the e-invoice service stand-in.
 public unsafe class EInvoiceTests
 {
   readonly string url, log = Path.GetTempFileName(), dir = Directory.CreateTempSubdirectory().FullName;
