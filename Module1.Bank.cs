@@ -34,10 +34,6 @@ internal partial class Module1 {
       return Module1.payment(new string(host), new string(truststore), new string(password), new string(SQLconnectionString), new string(xmlarve), new string(iban));
     }
 
-    /// <summary>
-    /// The bool goes back to the native caller as a single byte.
-    /// </summary>
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool ValidateServerCertificate(
       object sender,
       System.Security.Cryptography.X509Certificates.X509Certificate certificate,
