@@ -178,16 +178,15 @@ internal partial class Module1
           Module1.errorlog("Web error:: " + ex.Message.ToString());
           return "";
         }
+        webResponse = ex.Response;
         *statuscode = (int) (ex.Response as HttpWebResponse).StatusCode;
         // An HTTP 500 response is still read, since a SOAP fault body comes back with that status
         // and the caller passes it to parseerror.
         if ((ex.Response as HttpWebResponse).StatusCode != HttpStatusCode.InternalServerError)
         {
           Module1.errorlog("Web error:: " + ex.Message.ToString());
-          ex.Response.Close();
           return "";
         }
-        webResponse = ex.Response;
       }
       string end = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
       *statuscode = (int) (webResponse as HttpWebResponse).StatusCode;
